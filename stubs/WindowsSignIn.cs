@@ -6,17 +6,11 @@ using System.Security.Claims;
 
 namespace System.Security.Principal
 {
-    public class WindowsIdentity : ClaimsIdentity
+    public class WindowsIdentity(string name, string sid) : ClaimsIdentity("Negotiate")
     {
-        public WindowsIdentity(string name, string sid) : base("Negotiate")
-        {
-            Name = name;
-            User = new SecurityIdentifier { Value = sid };
-        }
+        public override string Name => name;
 
-        public override string Name { get; }
-
-        public SecurityIdentifier User { get; }
+        public SecurityIdentifier User => new() { Value = sid };
     }
 
     public class SecurityIdentifier

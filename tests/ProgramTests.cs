@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -33,21 +32,12 @@ public class ProgramTests : IClassFixture<WebApplicationFactory<Program>>
     [Fact]
     public async Task SignedInUserIsRedirectedToCamApplication()
     {
-        var cam = Process.Start("dotnet", $"run {Path.Combine(AppContext.BaseDirectory, "../../../../stubs/CAMServer.cs")}");
+        var cam = Process.Start(new ProcessStartInfo("dotnet", "run ../../../../stubs/CAMServer.cs") { RedirectStandardOutput = true });
         try
         {
-            // Wait for the CAM stand-in on port 8080
-            for (var tries = 0; ; tries++)
+            // Wait until the CAM stand-in listens on port 8080
+            while (!cam.StandardOutput.ReadLine().Contains("Now listening"))
             {
-                try
-                {
-                    using var tcp = new TcpClient("localhost", 8080);
-                    break;
-                }
-                catch (SocketException) when (tries < 240)
-                {
-                    await Task.Delay(500);
-                }
             }
             var response = await GetAsSignedInUser();
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
