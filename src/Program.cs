@@ -22,7 +22,7 @@ app.MapGet("/", async (HttpContext context, ILogger<Program> logger) =>
     var userName = identity.Name.Split('\\').Length > 1 ? identity.Name.Split('\\')[1] : identity.Name;
 
     // Generate SSOToken
-    var sharedKey = "REPLACE_WITH_SHARED_ENCRYPTION_KEY";
+    var sharedKey = app.Configuration["SharedKey"] ?? "REPLACE_WITH_SHARED_ENCRYPTION_KEY";
     string requestSSOToken = "";
 
     using (var sha256 = SHA256.Create())

@@ -10,7 +10,7 @@ var app = WebApplication.Create(args);
 app.MapGet("/CAMServer/authenticateWithIISSSO", (string requestSSOToken) =>
 {
     using var aes = Aes.Create();
-    aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes("REPLACE_WITH_SHARED_ENCRYPTION_KEY"));
+    aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(app.Configuration["SharedKey"] ?? "REPLACE_WITH_SHARED_ENCRYPTION_KEY"));
     try
     {
         var token = aes.DecryptEcb(Convert.FromBase64String(requestSSOToken), PaddingMode.PKCS7);

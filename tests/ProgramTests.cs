@@ -10,6 +10,7 @@ public class ProgramTests : IClassFixture<WebApplicationFactory<Program>>
 
     public ProgramTests(WebApplicationFactory<Program> factory)
     {
+        Environment.SetEnvironmentVariable("SharedKey", "test-key");
         client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
     }
 
